@@ -18,7 +18,7 @@ namespace BetterRocket.Core
         {
             // Only successful results with an evaluation replace the stored one; failures keep the
             // previous result.
-            if (result.Status != ResultStatus.Success || result.Evaluation == null) return;
+            if (result.Status != ResultStatus.Feasible || result.Evaluation == null) return;
             if (result.Evaluation.StartMasses.Count != trace.Phases.Count) throw new ArgumentException("Result does not match its source phases.");
             // The map is rebuilt from scratch so no keys remain from an older phase layout.
             phases.Clear(); var seen = new Dictionary<int, int>();

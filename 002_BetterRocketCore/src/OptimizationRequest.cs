@@ -4,8 +4,6 @@ using System.Linq;
 
 namespace BetterRocket.Core
 {
-    public enum OptimizationMode { Mass, DeltaV }
-    public enum ResultStatus { Success, NoSolution, TimedOut, InvalidInput }
 
     /// <summary>Immutable input for the solver.</summary>
     public sealed class OptimizationRequest
@@ -33,7 +31,7 @@ namespace BetterRocket.Core
     public sealed class OptimizationResult
     {
         /// <summary>
-        /// Status separates InvalidInput and TimedOut from NoSolution; Evaluation and Propellant
+        /// Status separates InvalidInput and Cancelled from NoFeasibleSolution; Evaluation and Propellant
         /// may be null when there is no solution.
         /// </summary>
         internal OptimizationResult(ResultStatus status, string message, double[] propellant = null,

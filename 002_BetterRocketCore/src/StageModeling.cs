@@ -58,7 +58,7 @@ namespace BetterRocket.Core {
             // An optimized evaluation is built only for a feasible result that carries both
             // propellant and an evaluation. Otherwise Optimized stays null and
             // OptimizedDisplayedDeltaV returns null.
-            if (result != null && result.Status == EvaluationStatus.Feasible
+            if (result != null && result.Status == ResultStatus.Feasible
                 && result.Propellant != null && result.Evaluation != null) {
                 Optimized = model.Evaluate(result.Propellant, result.Evaluation.Payload);
             }
