@@ -39,6 +39,35 @@ namespace BetterRocket.MJ.FuelFlowSimulation
             Parts.Clear();
             Engines.Clear();
         }
+
+        /// <summary>
+        /// Builds the vessel from the game's ship; modules tells which engine module each
+        /// simulated engine came from. An engine's vacuum Isp is its curve at 0 atm.
+        /// </summary>
+        public static SimVessel FromShip(ShipConstruct ship, out Dictionary<SimModuleEngines, ModuleEngines> modules)
+        {
+            var vessel = new SimVessel();
+            modules = new Dictionary<SimModuleEngines, ModuleEngines>();
+            foreach (var part in ship.parts)
+            {
+                var simPart = new SimPart { Id = part.persistentId, DryMass = part.mass, DecoupledInStage = part.separatedInStage };
+                simPart.Resources.AddRange(part.resources.Select(r => new SimResource { Id = r.id, Name = r.resourceName, Amount = r.amount, Capacity = r.maxAmount, Density = r.density }));
+                vessel.Parts.Add(simPart);
+                foreach (var module in part.engines)
+                {
+                    var curve = module.atmosphereCurve;
+                    var engine = new SimModuleEngines
+                    {
+                        Part = simPart, Thrust = module.maxThrust, ActivatedInStage = part.stage,
+                        Isp = new PerformanceCurve(curve.keys, curve.values, curve.inTangents, curve.outTangents).Evaluate(0)
+                    };
+                    engine.Propellants.AddRange(module.propellants.Select(p => new SimPropellant { ResourceId = p.id, Ratio = p.ratio }));
+                    vessel.Engines.Add(engine);
+                    modules.Add(engine, module);
+                }
+            }
+            return vessel;
+        }
     }
 
     public sealed class FuelFlowSimulation

@@ -60,7 +60,7 @@ public class SpaceCenter
     public double Latitude;
 }
 
-public class EditorLogic
+public partial class EditorLogic
 {
     public static EditorLogic fetch = new EditorLogic();
     public string launchSiteName = "";
