@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using BetterRocket.Core;
 using BetterRocket.MJ.FuelFlowSimulation;
-using BetterRocket.MJ.FuelFlowSimulation.PartModules;
 using Xunit;
 
 namespace BetterRocket.Tests
@@ -15,7 +14,7 @@ namespace BetterRocket.Tests
         [Fact]
         public void TheEnvironmentIsCapturedFromTheLaunchSiteAndItsBody()
         {
-            Game.Start();
+            Example.Example.Setup();
             var environment = AscentCapture.Capture();
             Assert.Equal("Kerbin", environment.BodyName);
             Assert.Equal(3.5316e12, environment.Mu);
@@ -24,9 +23,10 @@ namespace BetterRocket.Tests
             Assert.Equal(70, environment.PadAltitude, 6);
             Assert.True(environment.HasAtmosphere);
             // 1025 samples from the surface to the top of the atmosphere, linear in between.
+            var home = FlightGlobals.GetHomeBody();
             double spacing = 70000.0 / 1024, at = 100 * spacing;
-            Assert.Equal(Game.Home.GetPressureAtm(at), environment.PressureAtAltitude(at), 12);
-            Assert.Equal((Game.Home.GetPressureAtm(at) + Game.Home.GetPressureAtm(at + spacing)) / 2, environment.PressureAtAltitude(at + spacing / 2), 12);
+            Assert.Equal(home.GetPressureAtm(at), environment.PressureAtAltitude(at), 12);
+            Assert.Equal((home.GetPressureAtm(at) + home.GetPressureAtm(at + spacing)) / 2, environment.PressureAtAltitude(at + spacing / 2), 12);
             Assert.Equal(0, environment.PressureAtAltitude(70000));
 
             var moon = AscentCapture.Capture("Mun");
@@ -38,58 +38,24 @@ namespace BetterRocket.Tests
             Assert.Throws<ArgumentException>(() => AscentCapture.Capture("Eeloo"));
 
             // A site with no place in the world takes the space centre's latitude at sea level.
-            Game.Start(false);
+            PSystemSetup.Instance.GetLaunchSite("LaunchPad").worldPos = null;
             environment = AscentCapture.Capture("Kerbin");
             Assert.Equal(-.5, environment.Latitude);
             Assert.Equal(0, environment.PadAltitude);
         }
 
-        /// <summary>A lower stage (engine activated in stage 2, dropped in stage 1) under an upper stage that stays.</summary>
-        internal static SimVessel Vessel(out SimModuleEngines lower, out SimModuleEngines upper)
-        {
-            var vessel = new SimVessel();
-            SimPart Part(uint id, double dry, int decoupled, double fuel = 0)
-            {
-                var part = new SimPart { Id = id, DryMass = dry, DecoupledInStage = decoupled };
-                if (fuel > 0)
-                {
-                    part.Resources.Add(new SimResource { Id = 1, Name = "LiquidFuel", Amount = fuel * .45 / 5, Capacity = fuel * .45 / 5, Density = 5 });
-                    part.Resources.Add(new SimResource { Id = 2, Name = "Oxidizer", Amount = fuel * .55 / 5, Capacity = fuel * .55 / 5, Density = 5 });
-                }
-                vessel.Parts.Add(part);
-                return part;
-            }
-            SimModuleEngines Engine(SimPart part, double thrust, double isp, int stage)
-            {
-                var engine = new SimModuleEngines { Part = part, Thrust = thrust, Isp = isp, ActivatedInStage = stage };
-                engine.Propellants.Add(new SimPropellant { ResourceId = 1, Ratio = .9 });
-                engine.Propellants.Add(new SimPropellant { ResourceId = 2, Ratio = 1.1 });
-                vessel.Engines.Add(engine);
-                return engine;
-            }
-            Part(1, 800, -1); Part(2, 400, -1, 3600);
-            upper = Engine(Part(3, 500, -1), 60000, 345, 0);
-            Part(4, 2000, 1, 16000);
-            lower = Engine(Part(5, 2200, 1), 400000, 300, 2);
-            return vessel;
-        }
-
-        internal static PartData[] Parts(SimVessel vessel) => vessel.Parts.Select(p => new PartData(p.Id, "part" + p.Id, p.DryMass,
-            p.Resources.Sum(r => r.Capacity * r.Density), p.Resources.Count > 0 ? p.DryMass : 0, p.DecoupledInStage < 0, "",
-            p.Resources.Select(r => new ResourceData(r.Id, r.Name, r.Amount, r.Capacity, r.Density)))).ToArray();
-
         [Fact]
         public void ASimulatedVesselFeedsTheModelAndTheOptimizers()
         {
-            var vessel = Vessel(out var lower, out var upper);
-            var curves = new Dictionary<SimModuleEngines, EngineCurveData>
-            {
-                [lower] = new EngineCurveData("lower", new PerformanceCurve(new double[] { 0, 1 }, new double[] { 300, 265 })),
-                [upper] = new EngineCurveData("upper", new PerformanceCurve(new double[] { 0, 1 }, new double[] { 345, 120 }))
-            };
-            var captured = new CapturedVessel("Test", vessel, Parts(vessel), curves);
+            Example.Example.Setup();
+            var vessel = SimVessel.FromShip(EditorLogic.fetch.ship, out var modules);
+            var curves = modules.ToDictionary(m => m.Key, m => new EngineCurveData("engine", new PerformanceCurve(m.Value.atmosphereCurve.keys, m.Value.atmosphereCurve.values)));
+            var parts = vessel.Parts.Select(p => new PartData(p.Id, "part" + p.Id, p.DryMass, p.Resources.Sum(r => r.Capacity * r.Density),
+                p.Resources.Count > 0 ? p.DryMass : 0, p.DecoupledInStage < 0, "", p.Resources.Select(r => new ResourceData(r.Id, r.Name, r.Amount, r.Capacity, r.Density))));
+            var captured = new CapturedVessel("Test", vessel, parts, curves);
             var trace = captured.Simulate(CancellationToken.None);
 
+            // The lower engine burns in stage 2, the lower half drops in stage 1, the upper engine burns in stage 0.
             Assert.Equal(new[] { 2, 0 }, trace.Phases.Select(p => p.KspStage));
             Assert.Equal(new[] { 25500.0, 5300 }, trace.Phases.Select(p => p.StartMass));
             Assert.Equal(new[] { 9500.0, 1700 }, trace.Phases.Select(p => p.EndMass), new Close(1e-6));
@@ -102,13 +68,11 @@ namespace BetterRocket.Tests
 
             var model = new SequentialModel(trace);
             Assert.Equal(ResultStatus.Feasible, Optimizer.Optimize(new OptimizationRequest(model, OptimizationMode.Payload, trace.LaunchMass, trace.DeltaV, 0)).Status);
-            Game.Start();
-            var environment = AscentCapture.Capture();
-            var orbit = OrbitOptimizer.Optimize(new OrbitRequest(model, environment, new AscentSettings(), trace.LaunchMass, 80000, 80000, 80000, .0972, new double[2]));
+            var orbit = OrbitOptimizer.Optimize(new OrbitRequest(model, AscentCapture.Capture(), new AscentSettings(), trace.LaunchMass, 80000, 80000, 80000, .0972, new double[2]));
             Assert.Equal(ResultStatus.Feasible, orbit.Optimization.Status);
 
             // The same vessel simulates the same way again; without a snapshot a phase has no pressure data.
-            curves.Remove(upper);
+            curves.Remove(curves.Keys.Single(e => e.Part.Id == 3));
             var again = captured.Simulate(CancellationToken.None);
             Assert.Equal(trace.DeltaV, again.DeltaV);
             Assert.Null(again.Phases[1].PressureData);

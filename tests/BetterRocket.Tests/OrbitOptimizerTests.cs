@@ -7,11 +7,11 @@ namespace BetterRocket.Tests
 {
     public class OrbitOptimizerTests
     {
-        static OrbitResult Reach(VesselTrace trace, AscentEnvironment environment, double altitude = 80000)
+        static OrbitResult Reach(VesselTrace trace, AscentEnvironment environment, double seconds = 1)
         {
             var model = new SequentialModel(trace);
-            return OrbitOptimizer.Optimize(new OrbitRequest(model, environment, new AscentSettings(), trace.LaunchMass, altitude, altitude, altitude,
-                Math.Abs(environment.Latitude), new double[model.Count]));
+            return OrbitOptimizer.Optimize(new OrbitRequest(model, environment, new AscentSettings(), trace.LaunchMass, 80000, 80000, 80000,
+                Math.Abs(environment.Latitude), new double[model.Count], timeLimit: TimeSpan.FromSeconds(seconds)));
         }
 
         static void AssertReached(OrbitResult result)
@@ -39,7 +39,7 @@ namespace BetterRocket.Tests
         public void FourPhasesGoThroughTheDenseQuadraticSolver()
         {
             var four = Traces.Build(800, (1500, 10000, 1800, 300, 400000), (200, 1000, 300, 310, 200000), (100, 500, 100, 330, 100000), (400, 3600, 500, 345, 60000));
-            AssertReached(Reach(four, Traces.Kerbin()));
+            AssertReached(Reach(four, Traces.Kerbin(), 5));
         }
 
         [Fact]
