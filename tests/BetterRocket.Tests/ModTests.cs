@@ -58,7 +58,7 @@ namespace BetterRocket.Tests
             // The lower engine burns in stage 2, the lower half drops in stage 1, the upper engine burns in stage 0.
             Assert.Equal(new[] { 2, 0 }, trace.Phases.Select(p => p.KspStage));
             Assert.Equal(new[] { 25500.0, 5300 }, trace.Phases.Select(p => p.StartMass));
-            Assert.Equal(new[] { 9500.0, 1700 }, trace.Phases.Select(p => p.EndMass), new Close(1e-6));
+            Assert.Equal(new[] { 9500.0, 1700 }, trace.Phases.Select(p => p.EndMass), new Traces.Close(1e-6));
             Assert.Equal(300 * Traces.G0 * Math.Log(25500 / 9500.0), trace.Phases[0].DeltaV, 6);
             Assert.Equal(117.68, trace.Phases[0].Duration, 2);
             Assert.Equal(new uint[] { 1, 2, 3 }, trace.Phases[1].AttachedParts);
@@ -102,14 +102,6 @@ namespace BetterRocket.Tests
             Assert.Equal("#BetterRocket_diag_sqp(singular)", Catalog.Translate("SQP stopped: singular", Format));
             Assert.Equal("Optimization cancelled.", Catalog.Translate("Optimization cancelled.", Format));
             Assert.Equal("", Catalog.Translate("", Format));
-        }
-
-        sealed class Close : IEqualityComparer<double>
-        {
-            readonly double tolerance;
-            public Close(double tolerance) { this.tolerance = tolerance; }
-            public bool Equals(double x, double y) => Math.Abs(x - y) <= tolerance;
-            public int GetHashCode(double value) => 0;
         }
     }
 }

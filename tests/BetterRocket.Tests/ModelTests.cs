@@ -15,7 +15,7 @@ namespace BetterRocket.Tests
             var model = new SequentialModel(Trace);
             var evaluation = model.Evaluate(model.Baseline, 0);
             Assert.Equal(Trace.LaunchMass, evaluation.LaunchMass, 6);
-            Assert.Equal(Trace.Phases.Select(p => p.DeltaV), evaluation.PhaseDeltaV, new Close(1e-6));
+            Assert.Equal(Trace.Phases.Select(p => p.DeltaV), evaluation.PhaseDeltaV, new Traces.Close(1e-6));
             // The probe and the engine of the top stage stay; its tank is all scalable structure.
             Assert.Equal(1300, model.RetainedFixedMass, 6);
             var stages = model.DescribeStages();
@@ -124,14 +124,6 @@ namespace BetterRocket.Tests
             Assert.Same(feasible.Evaluation, history.Evaluation);
             var other = new SequentialModel(Traces.Build(800, (400, 3600, 500, 345, 60000)));
             Assert.Throws<ArgumentException>(() => history.Remember(other.Trace, feasible));
-        }
-
-        sealed class Close : System.Collections.Generic.IEqualityComparer<double>
-        {
-            readonly double tolerance;
-            public Close(double tolerance) { this.tolerance = tolerance; }
-            public bool Equals(double x, double y) => Math.Abs(x - y) <= tolerance;
-            public int GetHashCode(double value) => 0;
         }
     }
 }

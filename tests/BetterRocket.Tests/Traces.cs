@@ -48,5 +48,14 @@ namespace BetterRocket.Tests
             return new AscentEnvironment("Kerbin", 3.5316e12, 600000, 2 * Math.PI / 21549.425, atmosphere ? -.097 : 0, atmosphere ? 70 : 0,
                 altitudes, altitudes?.Select(h => h >= 70000 ? 0 : Math.Exp(-h / 5600)));
         }
+
+        /// <summary>Compares numbers to within a tolerance.</summary>
+        public sealed class Close : IEqualityComparer<double>
+        {
+            readonly double tolerance;
+            public Close(double tolerance) { this.tolerance = tolerance; }
+            public bool Equals(double x, double y) => Math.Abs(x - y) <= tolerance;
+            public int GetHashCode(double value) => 0;
+        }
     }
 }
