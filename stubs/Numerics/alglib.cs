@@ -117,7 +117,7 @@ namespace BetterRocket.Numerics
             int n = g.Length, m = ct.Length;
             int[] eq = Enumerable.Range(0, m).Where(i => ct[i] == 0).ToArray(), ineq = Enumerable.Range(0, m).Where(i => ct[i] != 0).ToArray();
             int p = eq.Length, q = ineq.Length;
-            // Inequalities become G x + s = hh with s >= 0, a >= row being negated.
+            // Each inequality becomes sign · (row·x - rhs) + s = 0 with s >= 0, a >= row being negated.
             double[] sign = ineq.Select(i => ct[i] > 0 ? -1.0 : 1.0).ToArray();
             double Row(int i, double[] v) { double sum = 0; for (int j = 0; j < n; j++) sum += c[i, j] * v[j]; return sum; }
             x = new double[n];
