@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using BetterRocket.Core;
+using BetterRocket.Core.AscentInternal;
 using Xunit;
 
 namespace BetterRocket.Tests
@@ -40,6 +41,14 @@ namespace BetterRocket.Tests
         {
             var four = Traces.Build(800, (1500, 10000, 1800, 300, 400000), (200, 1000, 300, 310, 200000), (100, 500, 100, 330, 100000), (400, 3600, 500, 345, 60000));
             AssertReached(Reach(four, Traces.Kerbin(), 5));
+        }
+
+        [Fact]
+        public void TheOpenLoopClimbReportsItsLowestAltitudeFromThePad()
+        {
+            var vehicle = new Vehicle { mu = 3.5316e12, radius = 600000, rotation = 0, latitude = 0, inclination = 0, padAltitude = 70,
+                phases = new[] { new Phase { mass = 20000, propellant = 16000, thrust = 400000, isp = 300 } } };
+            Assert.Equal(70, OpenLoop.Prepare(vehicle, new OpenLoopSettings()).minimumAltitude, 3);
         }
 
         [Fact]

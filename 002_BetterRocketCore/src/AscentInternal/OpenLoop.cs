@@ -51,7 +51,7 @@ namespace BetterRocket.Core.AscentInternal {
             // The pad starts co-rotating with the planet, so its initial velocity is omega x r.
             State state = new State((vehicle.radius + vehicle.padAltitude) * up,
                 V.Cross(omega, (vehicle.radius + vehicle.padAltitude) * up), 0);
-            var result = new PrefixResult();
+            var result = new PrefixResult{minimumAltitude=vehicle.padAltitude};
             int first = Array.FindIndex(vehicle.phases, p => p.propellant > 0);
             // Every phase up to the first one with propellant must have zero coast, or liftoff
             // would begin with a coast.
