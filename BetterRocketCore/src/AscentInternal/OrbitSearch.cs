@@ -59,7 +59,7 @@ namespace BetterRocket.Core.AscentInternal
             baseY = source.Baseline.Select((v, i) => v * coefficient[i] / mass).ToArray();
             if (baseY.Sum() > budget)
             {
-                double free = System.Linq.Enumerable.Sum(baseY.Where((v, i) => !r.FixedPhases[i]));
+                double free = baseY.Where((v, i) => !r.FixedPhases[i]).Sum();
                 double fixedFuel = baseY.Sum() - free;
                 if (fixedFuel > budget || free <= 0) throw new System.ArgumentException("Target mass is below frozen fuel and fixed hardware.");
                 // Free phases are scaled to 98% of the room the fixed fuel leaves, which keeps the
@@ -82,11 +82,11 @@ namespace BetterRocket.Core.AscentInternal
         }
         double[] Decode(double[] y)
         {
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(y, (v, i) => v * mass / coefficient[i]));
+            return y.Select((v, i) => v * mass / coefficient[i]).ToArray();
         }
         double[] Encode(double[] x)
         {
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(x, (v, i) => v * coefficient[i] / mass));
+            return x.Select((v, i) => v * coefficient[i] / mass).ToArray();
         }
         Vehicle Build(double[] y)
         {
@@ -317,11 +317,10 @@ namespace BetterRocket.Core.AscentInternal
                     double[] answer; alglib.minqpreport report; alglib.minqpresults(state, out answer, out report);
                     // A solver answer that is unfinished, non-finite, or violates a row by more
                     // than 1e-7 gives null, which sends the caller to restoration.
-                    if (report.terminationtype <= 0 || answer.Any(v => !Numbers.Finite(v)) || Enumerable.Range(0, m).Any(i => Enumerable.Zip(rows[i], answer, (u, w) => u * w).Sum() > bounds[i] + 1e-7)) return null;
+                    if (report.terminationtype <= 0 || answer.Any(v => !Numbers.Finite(v)) || Enumerable.Range(0, m).Any(i => rows[i].Zip(answer, (u, w) => u * w).Sum() > bounds[i] + 1e-7)) return null;
                     // marginRow is an index that is valid only when the margin row was appended.
                     // In restoration it equals m, so the multiplier is 0.
-                    var qp = new QPResult { step = answer, multiplier = marginRow < m ? System.Math.Max(0, report.laglc[marginRow]) : 0 };
-                    return qp;
+                    return new QPResult { step = answer, multiplier = marginRow < m ? System.Math.Max(0, report.laglc[marginRow]) : 0 };
                 }
                 catch (alglib.alglibexception) { return null; }
             }
