@@ -14,11 +14,11 @@ public sealed class Evaluation {
     public double LaunchMass { get; }
     public double Payload { get; }
     public double DeltaV { get { return PhaseDeltaV.Sum(); } }
-    public System.Collections.Generic.IReadOnlyList<double> StartMasses { get; }
-    public System.Collections.Generic.IReadOnlyList<double> EndMasses { get; }
-    public System.Collections.Generic.IReadOnlyList<double> DryMasses { get; }
-    public System.Collections.Generic.IReadOnlyList<double> PhaseDeltaV { get; }
-    public System.Collections.Generic.IReadOnlyList<double> DeltaVGradient { get; }
+    public IReadOnlyList<double> StartMasses { get; }
+    public IReadOnlyList<double> EndMasses { get; }
+    public IReadOnlyList<double> DryMasses { get; }
+    public IReadOnlyList<double> PhaseDeltaV { get; }
+    public IReadOnlyList<double> DeltaVGradient { get; }
     internal Evaluation(double launch,double payload,double[] starts,double[] ends,double[] dry,double[] dv,double[] gradient){
         LaunchMass=launch;Payload=payload;StartMasses=Array.AsReadOnly(starts);EndMasses=Array.AsReadOnly(ends);DryMasses=Array.AsReadOnly(dry);PhaseDeltaV=Array.AsReadOnly(dv);DeltaVGradient=Array.AsReadOnly(gradient);}
 }

@@ -9,7 +9,7 @@ public static class OrbitOptimizer {
     /// Orbit requests run a separate ascent search; exceptions are turned into results so callers
     /// always get an OrbitResult.
     /// </summary>
-    public static OrbitResult Optimize(OrbitRequest request,System.Threading.CancellationToken token=default,System.Action<string> progress=null){
+    public static OrbitResult Optimize(OrbitRequest request,CancellationToken token=default,Action<string> progress=null){
         var clock=Stopwatch.StartNew();
         try{
             token.ThrowIfCancellationRequested();
