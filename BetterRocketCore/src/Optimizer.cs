@@ -116,8 +116,7 @@ public static class Optimizer {
             foreach(var start in starts){
                 token.ThrowIfCancellationRequested();
                 if(watch.Elapsed>=request.TimeLimit)throw new BudgetStop();
-                // The label total assumes the two fixed starts plus six random ones.
-                if(progress!=null)progress("SQP start "+(Array.IndexOf(starts.ToArray(),start)+1)+"/8");
+                if(progress!=null)progress("SQP start "+(Array.IndexOf(starts.ToArray(),start)+1)+"/"+starts.Count);
                 token.ThrowIfCancellationRequested();
                 alglib.minnlcstate state;alglib.minnlccreate(start,out state);alglib.minnlcsetalgosqp(state);alglib.minnlcsetbc(state,new double[active.Length],Enumerable.Repeat(1.0,active.Length).ToArray());
                 alglib.minnlcsetcond(state,1e-8,request.MaxIterations);
