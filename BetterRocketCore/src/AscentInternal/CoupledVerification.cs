@@ -29,17 +29,16 @@ internal static class CoupledVerification
         var offset = pre.time - point.prefix.time;
         // Thrust direction at time t; when omega is near zero the sine term is replaced by its
         // limit a, avoiding division by zero.
-        V q(double t) { var a = t + offset - prediction.K; return Cos(omega * a) * prediction.UK + (omega > 1e-10 ? Sin(omega * a) / omega : a) * prediction.W; }
+        V Direction(double t) { var a = t + offset - prediction.K; return Cos(omega * a) * prediction.UK + (omega > 1e-10 ? Sin(omega * a) / omega : a) * prediction.W; }
         State y = new(new(pre.r[0], pre.r[1], pre.r[2]), new(pre.v[0], pre.v[1], pre.v[2]));
         var elapsed = 0.0;
         var minimumAltitude = pre.minimumAltitude;
-        var baseline = point.vehicle;
-        State Derivative(double dt, State y, ref Phase phase, bool coast, ref double duration, ref double start)
+        State Derivative(double dt, State y, ref Phase phase, bool coast, ref double stageTime, ref double start)
         {
             // Acceleration uses the mass at the sample time within the burn, so mass falls
             // linearly at phase.Flow across the step.
-            var thrust = coast ? 0 : phase.thrust / (phase.mass - phase.Flow * (duration + dt));
-            return new(y.V, -baseline.mu / Pow(y.R.Norm, 3) * y.R + thrust * q(start + duration + dt));
+            var acceleration = coast ? 0 : phase.thrust / (phase.mass - phase.Flow * (stageTime + dt));
+            return new(y.V, -point.vehicle.mu / Pow(y.R.Norm, 3) * y.R + acceleration * Direction(start + stageTime + dt));
         }
         for (int i = 0; i < pre.remainingVehicle.phases.Length; i++)
         {
@@ -65,7 +64,7 @@ internal static class CoupledVerification
                     // Classic fourth-order Runge-Kutta combination of the four slopes.
                     y += h / 6 * (k1 + 2 * k2 + 2 * k3 + k4);
                     d += h;
-                    minimumAltitude = Min(minimumAltitude, y.R.Norm - baseline.radius);
+                    minimumAltitude = Min(minimumAltitude, y.R.Norm - point.vehicle.radius);
                 }
                 elapsed += duration;
             }
@@ -86,7 +85,7 @@ internal static class CoupledVerification
         var mass = actual - point.vehicle.phases[0].mass;
         return new()
         {
-            passed = Abs(mass) < Max(1e-3, 1e-8 * actual) && margin >= -.1 && minimumAltitude >= -.001 &&
+            passed = Abs(mass) < Numbers.MassTolerance(actual) && margin >= -.1 && minimumAltitude >= -.001 &&
                 Abs(residual[0]) <= 10 && Abs(residual[3]) <= 10 && new[] { 1, 2, 4 }.All(i => Abs(residual[i]) <= .1) &&
                 pre.liftoffTwr >= cfg.minimumTwr, massResidual = mass, margin = margin,
             minimumAltitude = minimumAltitude, residual = residual, r = y.R.Array, v = y.V.Array,
