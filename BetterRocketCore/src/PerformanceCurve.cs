@@ -285,21 +285,21 @@ namespace BetterRocket.Core
             double rp = radius + periapsis, r = radius + insertion;
             if (!Numbers.Finite(mu) || mu <= 0 || !Numbers.Finite(radius) || radius <= 0 || !Numbers.Finite(periapsis) ||
                 periapsis < 0 || !Numbers.Finite(insertion) || insertion < periapsis) throw new ArgumentException("Insertion altitude must be at or above periapsis.");
-            double specific, speedSquared;
+            double tangential, radialSquared;
             if (escaping)
             {
                 if (!Numbers.Finite(periapsisSpeedExcess) || periapsisSpeedExcess < 0) throw new ArgumentException("Periapsis speed excess must be finite and nonnegative.");
                 // Parabolic speed at periapsis is sqrt(2) times circular speed, so the excess over
                 // circular must be at least (sqrt(2) - 1) times circular, about 0.414 of it.
-                double peripherySpeed = Math.Sqrt(mu / rp), minimum = (Math.Sqrt(2) - 1) * peripherySpeed;
+                double circularSpeed = Math.Sqrt(mu / rp), minimum = (Math.Sqrt(2) - 1) * circularSpeed;
                 if (periapsisSpeedExcess < minimum - 1e-9) throw new ArgumentException("Escaping target needs a periapsis speed excess of at least " + (Math.Ceiling(minimum * 100) / 100).ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + " m/s (parabolic escape).");
                 // Energy is clamped at zero so rounding just below the parabolic limit cannot
                 // produce a slightly bound orbit.
-                double vp = peripherySpeed + periapsisSpeedExcess, specificEnergy = Math.Max(0, 0.5 * vp * vp - mu / rp);
+                double vp = circularSpeed + periapsisSpeedExcess, specificEnergy = Math.Max(0, 0.5 * vp * vp - mu / rp);
                 // Angular momentum rp * vp is conserved, so dividing by r gives the tangential
                 // speed at insertion.
-                specific = rp * vp / r;
-                speedSquared = 2 * (r - rp) / (r * r) * (specificEnergy * (r + rp) + mu);
+                tangential = rp * vp / r;
+                radialSquared = 2 * (r - rp) / (r * r) * (specificEnergy * (r + rp) + mu);
             }
             else
             {
@@ -307,15 +307,15 @@ namespace BetterRocket.Core
                 double ra = radius + apoapsis;
                 // Angular momentum of the ellipse is sqrt(2 mu rp ra / (rp + ra)); dividing by r
                 // gives the tangential speed.
-                specific = Math.Sqrt(2 * mu * rp * ra / (rp + ra)) / r;
+                tangential = Math.Sqrt(2 * mu * rp * ra / (rp + ra)) / r;
                 // Radial speed squared is vis-viva speed squared minus tangential squared; it is
                 // zero at periapsis and apoapsis.
-                speedSquared = mu * (2.0 / r - 2.0 / (rp + ra)) - specific * specific;
+                radialSquared = mu * (2.0 / r - 2.0 / (rp + ra)) - tangential * tangential;
             }
-            if (!Numbers.Finite(specific) || !Numbers.Finite(speedSquared)) throw new ArgumentException("Orbit target exceeds the numerical range.");
+            if (!Numbers.Finite(tangential) || !Numbers.Finite(radialSquared)) throw new ArgumentException("Orbit target exceeds the numerical range.");
             // Tiny negative values from rounding are clamped to zero before the root; inbound
             // flips the radial sign to descending.
-            return new ConicTarget(specific, (inbound ? -1 : 1) * Math.Sqrt(Math.Max(0, speedSquared)));
+            return new ConicTarget(tangential, (inbound ? -1 : 1) * Math.Sqrt(Math.Max(0, radialSquared)));
         }
     }
 }
