@@ -234,7 +234,7 @@ namespace BetterRocket.Core.AscentInternal
       long integralStart=Stopwatch.GetTimestamp();
       int n0=Settings.nodes;
       var prepared=new List<(double start,double len,double[] weight,double[] coskt,double[] sinkt)>();
-      double maximum=0,sineWeight=0,timeWeight=0,timeMoment=0;
+      double cosineWeight=0,sineWeight=0,timeWeight=0,timeMoment=0;
       foreach(var p in pieceList)
       {
         var weight=new double[n0];var coskt=new double[n0];var sinkt=new double[n0];
@@ -247,7 +247,7 @@ namespace BetterRocket.Core.AscentInternal
           weight[j]=p.th/(p.m0-p.flow*p.len*fraction)*coefficient;
           coskt[j]=Math.Cos(mag*t);
           sinkt[j]=Math.Sin(mag*t);
-          maximum+=weight[j]*coskt[j];
+          cosineWeight+=weight[j]*coskt[j];
           sineWeight+=weight[j]*sinkt[j];
           timeWeight+=weight[j];
           timeMoment+=weight[j]*t;
@@ -257,8 +257,8 @@ namespace BetterRocket.Core.AscentInternal
       }
       // The weighted cos and sin sums are rotated into a single phase so thrust is measured from
       // angle; with no rotation the weighted mean time is used instead.
-      double scale=Math.Sqrt(maximum*maximum+sineWeight*sineWeight),angle=mag>1e-10?Math.Atan2(sineWeight,maximum)/mag:timeMoment/timeWeight;
-      double cosine=mag>1e-10?maximum/scale:1,sine=mag>1e-10?sineWeight/scale:0;
+      double scale=Math.Sqrt(cosineWeight*cosineWeight+sineWeight*sineWeight),angle=mag>1e-10?Math.Atan2(sineWeight,cosineWeight)/mag:timeMoment/timeWeight;
+      double cosine=mag>1e-10?cosineWeight/scale:1,sine=mag>1e-10?sineWeight/scale:0;
       var segments=new List<(double len,V uv,V ur)>();
       double av=0,ar=0;
       V uv0=default(V),ur0=default(V);
@@ -312,8 +312,8 @@ namespace BetterRocket.Core.AscentInternal
       // comparable magnitudes.
       double[] scaled=new[]{raw[0]/Vehicle.radius,raw[1]/SpeedScale,raw[2]/SpeedScale,raw[3]/Vehicle.radius,raw[4]/SpeedScale};
       V initialThrust=uk*Math.Cos(-mag*angle)+(mag>1e-10?w/mag*Math.Sin(-mag*angle):new V(0,0,0));
-      V initialR=R0,initialR_unit=initialR.Unit;
-      double initialRadialAcceleration=V.Dot(initialR_unit,initialThrust)*Vehicle.phases[0].thrust/Vehicle.phases[0].mass-Vehicle.mu/Math.Pow(initialR.Norm,2)+(V.Dot(V0,V0)-Math.Pow(V.Dot(initialR_unit,V0),2))/initialR.Norm;
+      V radialUnit=R0.Unit;
+      double initialRadialAcceleration=V.Dot(radialUnit,initialThrust)*Vehicle.phases[0].thrust/Vehicle.phases[0].mass-Vehicle.mu/Math.Pow(R0.Norm,2)+(V.Dot(V0,V0)-Math.Pow(V.Dot(radialUnit,V0),2))/R0.Norm;
       return new Prediction{R=r,V=v,UK=uk,W=w,K=angle,Time=total,Av=scale,Ar=av,Jr=ar,Cost=cost,Available=available,GravityV=v-V0-uv0,GravityR=r-R0-total*V0-ur0,Residual=scaled,PhysicalResidual=raw,InitialRadialAcceleration=initialRadialAcceleration,Path=path,MinimumAltitude=radial};
     }
     static double Norm(double[] f)=>Math.Sqrt(f.Sum(a=>a*a));
