@@ -230,7 +230,7 @@ namespace BetterRocket.Core.AscentInternal
         {
             // A perturbed point counts as the same branch only if it hands off at the same phase,
             // for the same reason, with the same phase count.
-            System.Func<CoupledPoint, bool> same = id => id.valid && id.prefix.handoffPhase == p.prefix.handoffPhase && id.prefix.handoffReason == p.prefix.handoffReason && id.vehicle.phases.Length == p.vehicle.phases.Length;
+            System.Func<CoupledPoint, bool> same = point => point.valid && point.prefix.handoffPhase == p.prefix.handoffPhase && point.prefix.handoffReason == p.prefix.handoffReason && point.vehicle.phases.Length == p.vehicle.phases.Length;
             CheckTime(); gradientCalls++; var stopwatch = Stopwatch.StartNew(); int n = p.y.Length; double[] gradient = new double[n];
             int[] pieces = p.engine.PieceCounts;
             double[,] guidanceJacobian = new double[5, 5];
@@ -434,9 +434,9 @@ namespace BetterRocket.Core.AscentInternal
                         // Fixed phases never move, even if the QP answer drifts slightly.
                         for (int i = 0; i < n; i++) if (request.FixedPhases[i]) step.step[i] = 0;
                         if (step.step.Select(System.Math.Abs).Max() < config.stepTolerance && Constraint(current) >= -1e-5) { converged = true; reason = "SQP step tolerance"; break; }
-                        // This local variable shadows the best field. Consider still updates the
-                        // field for every valid attempt.
-                        double mu = System.Math.Max(.02, 2 * step.multiplier); bool accepted = false; CoupledPoint best = current;
+                        // Consider still updates the best field for every valid attempt, whichever
+                        // point the line search accepts as next.
+                        double mu = System.Math.Max(.02, 2 * step.multiplier); bool accepted = false; CoupledPoint next = current;
                         double expected = step.step.Sum() - mu * System.Math.Max(0, -Constraint(current));
                         // Backtracking halves alpha down to 1/1024, which is eleven tries.
                         for (double alpha = 1; alpha >= 1.0 / 1024.0; alpha *= .5)
@@ -449,18 +449,18 @@ namespace BetterRocket.Core.AscentInternal
                             Consider(attempt);
                             // This is an Armijo test on the merit. The expected decrease is capped
                             // at -1e-12 so that a nonnegative prediction still demands progress.
-                            if (Merit(attempt, mu) <= Merit(current, mu) + 1e-4 * alpha * System.Math.Min(-1e-12, expected)) { best = attempt; accepted = true; break; }
+                            if (Merit(attempt, mu) <= Merit(current, mu) + 1e-4 * alpha * System.Math.Min(-1e-12, expected)) { next = attempt; accepted = true; break; }
                         }
                         // A failure shrinks the trust region fourfold and discards the curvature
                         // estimate. Below 2e-7 the search gives up.
                         if (!accepted) { trust *= .25; if (trust < 2e-7) { reason = "line search stalled"; break; } for (int i = 0; i < n; i++) for (int j = 0; j < n; j++) b[i, j] = i == j ? 10 : 0; }
                         else
                         {
-                            var newGradient = Gradient(best, config.finiteDifferenceGradient);
-                            Update(b, best.y.Zip(current.y, (a, v) => a - v).ToArray(), gradientPoint, newGradient, step.multiplier);
+                            var newGradient = Gradient(next, config.finiteDifferenceGradient);
+                            Update(b, next.y.Zip(current.y, (a, v) => a - v).ToArray(), gradientPoint, newGradient, step.multiplier);
                             // After success the trust region grows by 1.5, capped at the
                             // configured value.
-                            current = best; gradientPoint = newGradient; trust = System.Math.Min(config.trust, trust * 1.5);
+                            current = next; gradientPoint = newGradient; trust = System.Math.Min(config.trust, trust * 1.5);
                         }
                     }
                 }
