@@ -111,7 +111,7 @@ namespace BetterRocket.Core.AscentInternal {
             var rem=new List<Phase>();
             // Only the handoff phase is reduced by the fuel already burnt in it. Later phases stay
             // whole, and the pending coast carries over.
-            for(int j=index;j<vehicle.phases.Length;j++){ var p=vehicle.phases[j]; double currentFuel=j==index?p.Flow*phaseElapsed:0; rem.Add(new Phase{name=p.name,mass=p.mass-currentFuel,propellant=p.propellant-currentFuel,thrust=p.thrust,isp=p.isp,performance=p.performance,coast=j==index?coastRemaining:p.coast}); }
+            for(int j=index;j<vehicle.phases.Length;j++){ var p=vehicle.phases[j]; double burntFuel=j==index?p.Flow*phaseElapsed:0; rem.Add(new Phase{name=p.name,mass=p.mass-burntFuel,propellant=p.propellant-burntFuel,thrust=p.thrust,isp=p.isp,performance=p.performance,coast=j==index?coastRemaining:p.coast}); }
             result.remainingVehicle=new Vehicle{id=vehicle.id,mu=vehicle.mu,radius=vehicle.radius,rotation=vehicle.rotation,latitude=vehicle.latitude,inclination=vehicle.inclination,periapsis=vehicle.periapsis,apoapsis=vehicle.apoapsis,payload=vehicle.payload,insertionAltitude=vehicle.insertionAltitude,inbound=vehicle.inbound,escaping=vehicle.escaping,periapsisSpeedExcess=vehicle.periapsisSpeedExcess,padAltitude=vehicle.padAltitude,environment=vehicle.environment,phases=rem.ToArray(),initialR=state.R.Array,initialV=state.V.Array};
             result.time=time; result.r=state.R.Array; result.v=state.V.Array; result.cost=state.Cost;
             result.vacuumEquivalentCost=integratedVacuumCost;
